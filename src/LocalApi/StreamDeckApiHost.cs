@@ -18,12 +18,14 @@ internal sealed class StreamDeckApiHost : IAsyncDisposable
 
     private readonly ZoominatorState _state;
     private readonly OverlayController _overlayController;
+    private readonly ZoominatorCommandService _commandService;
     private WebApplication? _app;
 
     public StreamDeckApiHost(ZoominatorState state, OverlayController overlayController)
     {
         _state = state;
         _overlayController = overlayController;
+        _commandService = new ZoominatorCommandService(state, overlayController);
     }
 
     public async Task StartAsync()
@@ -53,12 +55,13 @@ internal sealed class StreamDeckApiHost : IAsyncDisposable
             // The body is read only when a positive Content-Length is sent; chunked or length-less
             // requests are treated as empty, so commands work from a bare POST with no JSON.
             var body = request.ContentLength is > 0
-                ? await request.ReadFromJsonAsync<CommandRequest>()
+                ? await request.ReadFromJsonAsync<LocalApi.CommandRequest>()
                 : null;
 
             // A missing or JSON "null" body becomes an empty request, so ExecuteCommand never sees
             // null and the value-taking commands simply do nothing.
-            return ExecuteCommand(command, body ?? new CommandRequest());
+            var result = _commandService.ExecuteCommand(command, body ?? new LocalApi.CommandRequest());
+            return result.Succeeded ? Results.Ok(result.Status) : Results.BadRequest(new { error = result.Error });
         });
 
         await _app.StartAsync();

@@ -76,7 +76,7 @@ internal sealed class ZoominatorCommandService
                 _overlayController.Enable(2.0, target);
                 break;
             case "enable":
-                _overlayController.Enable(target: target);
+                _overlayController.Enable(targetBounds: target);
                 break;
             case "draw":
             case "annotate":
@@ -153,11 +153,11 @@ internal sealed class ZoominatorCommandService
                 break;
             case "white-board":
             case "whiteboard":
-                _overlayController.RenderBoard(DrawMode.Whiteboard);
+                _overlayController.RenderBoard(DrawMode.BoardWhiteboard);
                 break;
             case "black-board":
             case "blackboard":
-                _overlayController.RenderBoard(DrawMode.Blackboard);
+                _overlayController.RenderBoard(DrawMode.BoardBlackboard);
                 break;
             case "color":
                 if (!string.IsNullOrWhiteSpace(request.Value))
@@ -191,7 +191,7 @@ internal sealed class ZoominatorCommandService
                     _state.SetFontSize(request.Number.Value);
                     var selectedShape = _state.GetSelectedShape();
                     if (selectedShape is not null &&
-                        selectedShape.Mode is DrawMode.Ellipse or DrawMode.Line or DrawMode.Text)
+                        selectedShape.Mode is DrawMode.Text or DrawMode.TextArrow)
                     {
                         selectedShape.FontSize = _state.FontSize;
                         _state.NotifyShapeChanged();

@@ -165,7 +165,7 @@ internal sealed class TrayIconService : IDisposable
 
         try
         {
-            await AppUpdateRunner.CheckForUpdatesAsync(_ownerWindow, userInitiated: true);
+            await AppUpdateRunner.CheckForUpdatesAsync(_ownerWindow, isUserInitiated: true);
         }
         finally
         {

@@ -1,0 +1,8 @@
+namespace Zoominator.App.Models;
+
+public enum CropAspectRatio
+{
+    Any,
+    Square,
+    Widescreen
+}

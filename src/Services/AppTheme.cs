@@ -1,0 +1,7 @@
+namespace Zoominator.App.Services;
+
+public enum AppTheme
+{
+    Light,
+    Dark
+}
