@@ -980,7 +980,7 @@ internal sealed class OverlayController : IDisposable
 
     // The drawing style a mode belongs to: Pen for Pen/Shapes, Blur for Blur, or the
     // style itself for Highlighter/Laser Pointer.
-    private static DrawMode InferDrawStyle(DrawMode mode) => mode switch
+    internal static DrawMode InferDrawStyle(DrawMode mode) => mode switch
     {
         DrawMode.Highlighter => DrawMode.Highlighter,
         DrawMode.LaserPointer => DrawMode.LaserPointer,
@@ -990,7 +990,7 @@ internal sealed class OverlayController : IDisposable
 
     // The shape tool a mode belongs to: the mode itself when it's a shape tool
     // (Line…Counter), the matching shape for a blur shape, otherwise Pen.
-    private static DrawMode InferDrawingTool(DrawMode mode) => mode switch
+    internal static DrawMode InferDrawingTool(DrawMode mode) => mode switch
     {
         DrawMode.BlurLine => DrawMode.Line,
         DrawMode.BlurRectangle => DrawMode.Rectangle,
