@@ -17,10 +17,7 @@ internal sealed class LiveZoomService : IDisposable
     private const string HostClassName = "ZoominatorLiveZoomHost";
     private const string MagnifierClassName = "Magnifier";
     private const int WsExTopmost = 0x00000008;
-    private const int WsExTransparent = 0x00000020;
-    private const int WsExToolWindow = 0x00000080;
     private const int WsExLayered = 0x00080000;
-    private const int WsExNoActivate = 0x08000000;
     private const uint WsPopup = 0x80000000;
     private const uint WsChild = 0x40000000;
     private const uint WsVisible = 0x10000000;
@@ -222,7 +219,7 @@ internal sealed class LiveZoomService : IDisposable
         var width = (int)monitorBounds.Width;
         var height = (int)monitorBounds.Height;
         _hostHandle = NativeMethods.CreateWindowEx(
-            WsExTopmost | WsExLayered | WsExTransparent | WsExToolWindow | WsExNoActivate,
+            WsExTopmost | WsExLayered | NativeMethods.WsExTransparent | NativeMethods.WsExToolWindow | NativeMethods.WsExNoActivate,
             HostClassName,
             null,
             WsPopup,
