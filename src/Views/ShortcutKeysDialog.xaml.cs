@@ -145,9 +145,7 @@ public partial class ShortcutKeysDialog : Window
         }
         else
         {
-            item.ValidationMessage = KeyboardShortcutCatalog.RequiresModifier(item.Id)
-                ? "Use at least one modifier and one non-modifier key."
-                : "Use a non-modifier key, optionally with Ctrl, Alt, or Shift.";
+            item.ValidationMessage = ModifierRuleMessage(item.Id);
         }
 
         // The key press is always marked handled, so a captured keystroke such as Tab or Escape
@@ -164,7 +162,7 @@ public partial class ShortcutKeysDialog : Window
 
         // Validation runs again at save time because EditShortcut can change without a key press,
         // and the save uses the normalised form rather than the raw text.
-        item.ValidationMessage = ValidateShortcut(item.Id, item.EditShortcut, out var normalizedShortcut);
+        item.ValidationMessage = ValidateShortcut(state, item.Id, item.EditShortcut, out var normalizedShortcut);
         if (!string.IsNullOrEmpty(item.ValidationMessage))
         {
             return;
@@ -209,10 +207,10 @@ public partial class ShortcutKeysDialog : Window
 
     private string ValidateShortcut(string id, string? shortcut)
     {
-        return ValidateShortcut(id, shortcut, out _);
+        return ValidateShortcut(state, id, shortcut, out _);
     }
 
-    private string ValidateShortcut(string id, string? shortcut, out string? normalizedShortcut)
+    internal static string ValidateShortcut(ZoominatorState state, string id, string? shortcut, out string? normalizedShortcut)
     {
         // If parsing fails, the raw input is passed back unchanged together with the error
         // message.
@@ -222,9 +220,7 @@ public partial class ShortcutKeysDialog : Window
             out var gesture,
             KeyboardShortcutCatalog.RequiresModifier(id)))
         {
-            return KeyboardShortcutCatalog.RequiresModifier(id)
-                ? "Use at least one modifier and one non-modifier key."
-                : "Use a non-modifier key, optionally with Ctrl, Alt, or Shift.";
+            return ModifierRuleMessage(id);
         }
 
         normalizedShortcut = gesture.DisplayText;
@@ -240,6 +236,13 @@ public partial class ShortcutKeysDialog : Window
         return existing is null ? string.Empty : $"Conflicts with {existing.Action}.";
     }
 
+    internal static string ModifierRuleMessage(string id)
+    {
+        return KeyboardShortcutCatalog.RequiresModifier(id)
+            ? "Use at least one modifier and one non-modifier key."
+            : "Use a non-modifier key, optionally with Ctrl, Alt, or Shift.";
+    }
+
     private void OnDialogKeyDown(object sender, KeyEventArgs e)
     {
         // Escape closes the dialog only when no row is being edited, so that during capture the
@@ -251,7 +254,7 @@ public partial class ShortcutKeysDialog : Window
         }
     }
 
-    private static Key GetEffectiveKey(KeyEventArgs e)
+    internal static Key GetEffectiveKey(KeyEventArgs e)
     {
         return e.Key switch
         {
