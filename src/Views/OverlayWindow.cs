@@ -142,7 +142,8 @@ internal sealed partial class OverlayWindow : Window
         }
 
         _zoomAnchor = screenPoint;
-        var animate = _state.AnimateZoom && zoom > 1;
+        // Only a new session zooms in from 1x; a switch from live zoom keeps the zoom it had.
+        var animate = clearAnnotations && _state.AnimateZoom && zoom > 1;
         _viewZoom = animate ? 1 : zoom;
         _targetZoom = zoom;
         ApplyViewTransform();
@@ -478,6 +479,8 @@ internal sealed partial class OverlayWindow : Window
         CancelGesture();
         _role = role;
         _monitorBounds = monitorBounds;
+        // Each role starts taking the mouse; live zoom's controller makes it click-through after.
+        _windowClickThrough = false;
         _image = null;
         _imageElement.Source = null;
         _viewZoom = 1;
