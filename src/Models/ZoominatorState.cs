@@ -1040,11 +1040,11 @@ public sealed partial class ZoominatorState
     }
 
     /// <summary>
-    /// Off, the live-draw modes and Text are never remembered as the last draw mode.
+    /// Off, Select, the live-draw modes and Text are never remembered as the last draw mode.
     /// </summary>
     private static bool IsPersistentDrawMode(DrawMode mode)
     {
-        return mode is not (DrawMode.Off or DrawMode.LiveDraw or DrawMode.LiveDrawOn or DrawMode.Text);
+        return mode is not (DrawMode.Off or DrawMode.Select or DrawMode.LiveDraw or DrawMode.LiveDrawOn or DrawMode.Text);
     }
 
     private static DrawMode NormalizePersistentDrawMode(DrawMode mode)

@@ -547,11 +547,9 @@ internal sealed class HotkeyService : IDisposable
         }
 
         // Keep the dialog on a normal dispatcher turn rather than
-        // running it inside the low-level hook callback.
-        Application.Current.Dispatcher.BeginInvoke(() =>
-        {
-            ShortcutKeysDialog.ShowFor(_window, _state);
-        });
+        // running it inside the low-level hook callback. The controller queues it so, with the
+        // overlay as its owner, which gets the keyboard back when the dialog closes.
+        _overlayController.ShowShortcutKeys();
         return true;
     }
 

@@ -291,7 +291,7 @@ internal sealed partial class OverlayWindow : Window
         }
 
         var zoom = direction > 0 ? ZoomMath.ZoomIn(_state.ZoomFactor) : ZoomMath.ZoomOut(_state.ZoomFactor);
-        _zoomAnchor = CursorScreenPoint();
+        _zoomAnchor = ZoomAnchorAtCursor();
         // The view goes first, so the refresh that the state change queues finds it in step.
         ZoomViewTo(zoom, _state.AnimateZoom);
         _state.SetZoom(zoom);
@@ -356,7 +356,7 @@ internal sealed partial class OverlayWindow : Window
 
         if (_role == OverlayRole.Capture && _zoomAnimation is null && Math.Abs(_state.ZoomFactor - _targetZoom) > 0.001)
         {
-            _zoomAnchor = CursorScreenPoint();
+            _zoomAnchor = ZoomAnchorAtCursor();
             ZoomViewTo(_state.ZoomFactor, _state.AnimateZoom);
         }
 
@@ -454,6 +454,19 @@ internal sealed partial class OverlayWindow : Window
     {
         var position = Forms.Cursor.Position;
         return new Point(position.X, position.Y);
+    }
+
+    /// <summary>
+    /// The image point under the cursor, on screen: zooming around it keeps what the cursor points
+    /// at in view, also when drawing has held the view still while the cursor moved.
+    /// </summary>
+    private Point ZoomAnchorAtCursor()
+    {
+        var cursor = CursorScreenPoint();
+        var toImage = _contentTransform.Matrix;
+        toImage.Invert();
+        var image = toImage.Transform(new Point(cursor.X - _monitorBounds.Left, cursor.Y - _monitorBounds.Top));
+        return new Point(image.X + _monitorBounds.Left, image.Y + _monitorBounds.Top);
     }
 
     private static DrawMode CombineDrawMode(DrawMode style, DrawMode tool) => style switch
