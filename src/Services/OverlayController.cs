@@ -76,9 +76,9 @@ internal sealed class OverlayController : IDisposable
         {
             if (!_state.Enabled)
             {
-                // Select is never used as the starting mode of a session; the last drawing mode is
-                // used instead.
-                var mode = _state.DrawMode == DrawMode.Select ? _state.LastDrawMode : _state.DrawMode;
+                // Select, and Off (the zoom view a zoom session leaves behind), are never used as the
+                // starting mode of a session; the last drawing mode is used instead.
+                var mode = _state.DrawMode is DrawMode.Select or DrawMode.Off ? _state.LastDrawMode : _state.DrawMode;
                 StartDrawSessionFromIdle(mode, targetBounds);
                 return;
             }
@@ -243,7 +243,8 @@ internal sealed class OverlayController : IDisposable
                 return;
             }
 
-            if (_state.DrawMode == DrawMode.Select)
+            // Off is the zoom view that follows the mouse: like Select, it is not drawing yet.
+            if (_state.DrawMode is DrawMode.Select or DrawMode.Off)
             {
                 _state.SetDrawMode(_state.LastDrawMode);
                 return;
@@ -755,11 +756,16 @@ internal sealed class OverlayController : IDisposable
     {
         var sourceRect = _liveZoomService.CurrentSourceRect;
         var zoomFactor = _liveZoomService.CurrentZoomFactor;
-        // The capture is centred on the region live zoom was magnifying, so the frozen image
-        // matches what was on screen; an empty source rect falls back to the cursor.
-        var screenPoint = sourceRect.IsEmpty
-            ? CursorPoint()
-            : new Point(sourceRect.Left + sourceRect.Width / 2, sourceRect.Top + sourceRect.Height / 2);
+        // The capture is zoomed around the cursor held to the monitor live zoom was magnifying,
+        // the point live zoom placed its source rect by, so the frozen image matches what was on
+        // screen; an empty source rect falls back to the cursor.
+        var screenPoint = CursorPoint();
+        if (!sourceRect.IsEmpty)
+        {
+            var monitor = _screenCaptureService.GetMonitorBoundsAt(new Point(sourceRect.Left + sourceRect.Width / 2, sourceRect.Top + sourceRect.Height / 2));
+            screenPoint = new Point(Math.Clamp(screenPoint.X, monitor.Left, monitor.Right - 1), Math.Clamp(screenPoint.Y, monitor.Top, monitor.Bottom - 1));
+        }
+
         // Set before StopLiveZoom and the capture, so that when the static session's overlay later
         // ends, OnOverlaySessionEnded resumes live zoom instead of going idle.
         _restoreLiveZoomAfterStaticSession = true;
@@ -774,6 +780,8 @@ internal sealed class OverlayController : IDisposable
 
     private void StartLiveZoom(bool clearAnnotations, Rect? targetBounds = null, double? zoomFactor = null)
     {
+        // Live zoom is back, so no static session that came from it is left to restore it later.
+        _restoreLiveZoomAfterStaticSession = false;
         _state.SetClickThrough(false);
         EnsureNonSelectDrawMode();
         if (zoomFactor.HasValue && zoomFactor.Value > 1.0)

@@ -129,7 +129,7 @@ internal sealed partial class OverlayWindow
             case DrawMode.Select:
                 BeginSelectionGesture(point, e.ClickCount);
                 break;
-            case DrawMode.LiveDraw or DrawMode.LiveDrawOn or DrawMode.AudioNote:
+            case DrawMode.LiveDraw or DrawMode.LiveDrawOn or DrawMode.AudioNote or DrawMode.BoardWhiteboard or DrawMode.BoardBlackboard:
                 return;
             default:
                 if (!BeginStroke(point))
@@ -360,6 +360,11 @@ internal sealed partial class OverlayWindow
 
     private void EraseAt(Point point)
     {
+        if (!_state.ShapesVisible)
+        {
+            return;
+        }
+
         var erased = false;
         foreach (var shape in _state.Shapes)
         {
@@ -386,12 +391,12 @@ internal sealed partial class OverlayWindow
             return;
         }
 
-        _previewCanvas.Children.Add(visual);
+        _laserCanvas.Children.Add(visual);
         var fade = new DoubleAnimation(0, TimeSpan.FromSeconds(0.4))
         {
             BeginTime = TimeSpan.FromSeconds(_state.LaserFadeDelaySeconds)
         };
-        fade.Completed += (_, _) => _previewCanvas.Children.Remove(visual);
+        fade.Completed += (_, _) => _laserCanvas.Children.Remove(visual);
         visual.BeginAnimation(OpacityProperty, fade);
     }
 

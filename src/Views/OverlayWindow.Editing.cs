@@ -162,6 +162,13 @@ internal sealed partial class OverlayWindow
         }
 
         var area = new Rect(gesture.Start, point);
+        // A click on empty space is no marquee: it only cleared the selection.
+        if (area.Width < 2 && area.Height < 2 || !_state.ShapesVisible)
+        {
+            RenderSelection();
+            return;
+        }
+
         var ids = _state.Shapes.Where(shape => ShapeBounds(shape).IntersectsWith(area)).Select(shape => shape.Id);
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
@@ -424,7 +431,8 @@ internal sealed partial class OverlayWindow
             return;
         }
 
-        if (_role == OverlayRole.None)
+        // Live zoom's window shows annotations only; the keyboard belongs to the magnified app.
+        if (_role is OverlayRole.None or OverlayRole.LiveZoomToolbar)
         {
             return;
         }

@@ -29,6 +29,7 @@ internal sealed partial class OverlayWindow
     private CropTarget? _pendingCrop;
     private Point? _cropStart;
     private bool _cropRestoresClickThrough;
+    private bool _savingSnapshot;
 
     private enum CropTarget
     {
@@ -40,7 +41,7 @@ internal sealed partial class OverlayWindow
     {
         if (RenderView() is { } image)
         {
-            Clipboard.SetImage(image);
+            CopyImage(image);
         }
     }
 
@@ -68,7 +69,7 @@ internal sealed partial class OverlayWindow
     /// <summary>
     /// The drag's rectangle held to the crop aspect ratio: the longer side of the drag decides.
     /// </summary>
-    private static Rect CropRect(Point start, Point end, CropAspectRatio aspectRatio)
+    private static Rect CropRect(Point start, Point end, CropAspectRatio aspectRatio, Size viewSize)
     {
         var width = end.X - start.X;
         var height = end.Y - start.Y;
@@ -88,6 +89,16 @@ internal sealed partial class OverlayWindow
             {
                 width = Math.Abs(height) * ratio * (width < 0 ? -1 : 1);
             }
+
+            // Shrunk as a whole where it would leave the view, so the ratio holds at the edges.
+            var room = Math.Min(
+                (width < 0 ? start.X : viewSize.Width - start.X) / Math.Max(Math.Abs(width), 1),
+                (height < 0 ? start.Y : viewSize.Height - start.Y) / Math.Max(Math.Abs(height), 1));
+            if (room < 1)
+            {
+                width *= room;
+                height *= room;
+            }
         }
 
         return new Rect(start, new Vector(width, height));
@@ -102,10 +113,11 @@ internal sealed partial class OverlayWindow
 
         CommitTextEdit();
         CancelGesture();
-        _pendingCrop = target;
         // The crop is drawn with the mouse, so a window the mouse passes through takes it for now.
         _cropRestoresClickThrough = _windowClickThrough;
-        SetWindowClickThrough(false);
+        _windowClickThrough = false;
+        ApplyWindowClickThrough();
+        _pendingCrop = target;
         UpdateBackground();
         UpdateCursor();
         Activate();
@@ -124,7 +136,7 @@ internal sealed partial class OverlayWindow
 
     private void UpdateCropDrag(Point point)
     {
-        var area = CropRect(_cropStart!.Value, point, _state.CropAspectRatio);
+        var area = CropRect(_cropStart!.Value, point, _state.CropAspectRatio, _monitorBounds.Size);
         Canvas.SetLeft(_cropRectangle, area.Left);
         Canvas.SetTop(_cropRectangle, area.Top);
         _cropRectangle.Width = area.Width;
@@ -133,7 +145,7 @@ internal sealed partial class OverlayWindow
 
     private void FinishCrop(Point point)
     {
-        var area = CropRect(_cropStart!.Value, point, _state.CropAspectRatio);
+        var area = CropRect(_cropStart!.Value, point, _state.CropAspectRatio, _monitorBounds.Size);
         var target = _pendingCrop;
         CancelCrop();
         area.Intersect(new Rect(0, 0, _monitorBounds.Width, _monitorBounds.Height));
@@ -146,7 +158,7 @@ internal sealed partial class OverlayWindow
         cropped.Freeze();
         if (target == CropTarget.Copy)
         {
-            Clipboard.SetImage(cropped);
+            CopyImage(cropped);
         }
         else
         {
@@ -164,12 +176,7 @@ internal sealed partial class OverlayWindow
         _pendingCrop = null;
         _cropStart = null;
         _cropCanvas.Children.Clear();
-        if (_cropRestoresClickThrough)
-        {
-            SetWindowClickThrough(true);
-            _cropRestoresClickThrough = false;
-        }
-
+        SetWindowClickThrough(_cropRestoresClickThrough);
         UpdateBackground();
         UpdateCursor();
     }
@@ -218,6 +225,19 @@ internal sealed partial class OverlayWindow
         return bitmap;
     }
 
+    private void CopyImage(BitmapSource image)
+    {
+        try
+        {
+            Clipboard.SetImage(image);
+        }
+        catch (System.Runtime.InteropServices.ExternalException)
+        {
+            // Another program holds the clipboard open.
+            ZoominatorDialog.ShowMessage(this, "Copy snapshot", "We couldn't copy the snapshot. Try again.", "OK");
+        }
+    }
+
     private void SaveImage(BitmapSource image)
     {
         var dialog = new Microsoft.Win32.SaveFileDialog
@@ -229,9 +249,17 @@ internal sealed partial class OverlayWindow
             FileName = $"Zoominator {DateTime.Now:yyyy-MM-dd HHmmss}.png",
             InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures)
         };
-        if (dialog.ShowDialog(this) != true)
+        _savingSnapshot = true;
+        try
         {
-            return;
+            if (dialog.ShowDialog(this) != true)
+            {
+                return;
+            }
+        }
+        finally
+        {
+            _savingSnapshot = false;
         }
 
         try

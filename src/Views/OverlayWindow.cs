@@ -39,6 +39,7 @@ internal sealed partial class OverlayWindow : Window
     private readonly Canvas _shapesCanvas = new();
     private readonly Canvas _selectionCanvas = new();
     private readonly Canvas _previewCanvas = new();
+    private readonly Canvas _laserCanvas = new();
     private readonly Canvas _cropCanvas = new() { IsHitTestVisible = false };
     private readonly OverlayToolbar _toolbar;
     private OverlayRole _role;
@@ -49,6 +50,7 @@ internal sealed partial class OverlayWindow : Window
     private double _targetZoom = 1;
     private Point _zoomAnchor;
     private EventHandler? _zoomAnimation;
+    private Action? _telescopeCompleted;
     private DrawMode? _drawStyle;
     private DrawMode? _drawingTool;
     private bool _windowClickThrough;
@@ -72,6 +74,7 @@ internal sealed partial class OverlayWindow : Window
         _contentCanvas.Children.Add(_shapesCanvas);
         _contentCanvas.Children.Add(_selectionCanvas);
         _contentCanvas.Children.Add(_previewCanvas);
+        _contentCanvas.Children.Add(_laserCanvas);
         _viewCanvas.Children.Add(_boardElement);
         _viewCanvas.Children.Add(_contentCanvas);
         _root.Children.Add(_viewCanvas);
@@ -125,14 +128,19 @@ internal sealed partial class OverlayWindow : Window
     /// <summary>
     /// The toolbar's own choice, or null when it has none and the draw mode speaks for itself.
     /// </summary>
-    public DrawMode? CurrentDrawStyle => _drawStyle;
+    public DrawMode? CurrentDrawStyle => _role == OverlayRole.None ? null : _drawStyle;
 
-    public DrawMode? CurrentDrawingTool => _drawingTool;
+    public DrawMode? CurrentDrawingTool => _role == OverlayRole.None ? null : _drawingTool;
 
     public void LoadCapture(ScreenCapture capture, Point screenPoint, bool clearAnnotations)
     {
+        // A capture taken while this frozen view covers the same monitor shows the view itself,
+        // annotations included, so the frozen image stays.
+        var image = _role == OverlayRole.Capture && _monitorBounds == capture.Bounds && !clearAnnotations && IsVisible
+            ? _image
+            : capture.Image;
         EnterRole(OverlayRole.Capture, capture.Bounds, clearAnnotations);
-        _image = capture.Image;
+        _image = image;
         _imageElement.Source = _image;
         var zoom = _state.ZoomFactor;
         // A new zoomed session follows the mouse until a click starts drawing.
@@ -159,6 +167,11 @@ internal sealed partial class OverlayWindow : Window
     {
         EnterRole(OverlayRole.LiveDraw, monitorBounds, clearAnnotations);
         _zoomAnchor = screenPoint;
+        if (_state.ZoomFactor > 1)
+        {
+            _state.SetZoom(1);
+        }
+
         EnterDrawMode();
         ApplyViewTransform();
         PlaceOnMonitor();
@@ -220,6 +233,7 @@ internal sealed partial class OverlayWindow : Window
 
     public void EnterDrawMode()
     {
+        LeaveClickThroughForDrawing();
         if (_state.DrawMode is DrawMode.Select or DrawMode.Off)
         {
             _state.SetDrawMode(_state.LastDrawMode);
@@ -255,9 +269,16 @@ internal sealed partial class OverlayWindow : Window
 
     public void RequestEscape()
     {
+        // The save dialog is this window's own modal; the session stays until it is answered.
+        if (_savingSnapshot)
+        {
+            return;
+        }
+
         if (_textEditor is not null)
         {
             CommitTextEdit();
+            EnterDrawMode();
             return;
         }
 
@@ -272,6 +293,12 @@ internal sealed partial class OverlayWindow : Window
 
     public bool BeginTelescopeZoomOut(Action onCompleted)
     {
+        if (_telescopeCompleted is not null)
+        {
+            // Already zooming out: the first caller's completion runs once it ends.
+            return true;
+        }
+
         if (!_state.TelescopeZoomOut || _role != OverlayRole.Capture || _viewZoom <= 1)
         {
             return false;
@@ -279,7 +306,12 @@ internal sealed partial class OverlayWindow : Window
 
         CommitTextEdit();
         CancelCrop();
-        ZoomViewTo(1, animate: true, onCompleted);
+        _telescopeCompleted = onCompleted;
+        ZoomViewTo(1, animate: true, () =>
+        {
+            _telescopeCompleted = null;
+            onCompleted();
+        });
         return true;
     }
 
@@ -288,6 +320,11 @@ internal sealed partial class OverlayWindow : Window
         if (_role != OverlayRole.Capture)
         {
             return false;
+        }
+
+        if (_telescopeCompleted is not null)
+        {
+            return true;
         }
 
         var zoom = direction > 0 ? ZoomMath.ZoomIn(_state.ZoomFactor) : ZoomMath.ZoomOut(_state.ZoomFactor);
@@ -307,20 +344,21 @@ internal sealed partial class OverlayWindow : Window
         }
 
         _state.SetClickThrough(enabled);
-        SetWindowClickThrough(enabled);
+        // Live zoom's window lets the mouse through whatever the state says.
+        SetWindowClickThrough(enabled || _role == OverlayRole.LiveZoomToolbar);
     }
 
     public void SetWindowClickThrough(bool enabled)
     {
-        _windowClickThrough = enabled;
-        var handle = new WindowInteropHelper(this).Handle;
-        if (handle == IntPtr.Zero)
+        if (_pendingCrop is not null)
         {
+            // The crop holds the mouse; this is the style it restores.
+            _cropRestoresClickThrough = enabled;
             return;
         }
 
-        var style = NativeMethods.GetWindowLong(handle, NativeMethods.GwlExStyle);
-        NativeMethods.SetWindowLong(handle, NativeMethods.GwlExStyle, enabled ? style | NativeMethods.WsExTransparent : style & ~NativeMethods.WsExTransparent);
+        _windowClickThrough = enabled;
+        ApplyWindowClickThrough();
     }
 
     /// <summary>
@@ -492,6 +530,8 @@ internal sealed partial class OverlayWindow : Window
         CancelGesture();
         _role = role;
         _monitorBounds = monitorBounds;
+        // Live zoom leaves the keyboard with the application being magnified.
+        ShowActivated = role != OverlayRole.LiveZoomToolbar;
         // Each role starts taking the mouse; live zoom's controller makes it click-through after.
         _windowClickThrough = false;
         _image = null;
@@ -529,6 +569,10 @@ internal sealed partial class OverlayWindow : Window
         CommitTextEdit();
         _drawStyle = style;
         _drawingTool = tool;
+        // The toolbar's blur and text are the plain ones; the keys choose the variants.
+        _strongBlur = false;
+        _textAlignment = TextAlignment.Left;
+        _textBackground = false;
         _state.SetDrawMode(CombineDrawMode(style, tool));
         UpdateToolbar();
     }
@@ -564,7 +608,22 @@ internal sealed partial class OverlayWindow : Window
             NativeMethods.SwpNoActivate);
         var dpi = VisualTreeHelper.GetDpi(this);
         _root.LayoutTransform = new ScaleTransform(1 / dpi.DpiScaleX, 1 / dpi.DpiScaleY);
-        SetWindowClickThrough(_windowClickThrough);
+        ApplyWindowClickThrough();
+    }
+
+    private void ApplyWindowClickThrough()
+    {
+        var handle = new WindowInteropHelper(this).Handle;
+        if (handle == IntPtr.Zero)
+        {
+            return;
+        }
+
+        var style = NativeMethods.GetWindowLong(handle, NativeMethods.GwlExStyle);
+        NativeMethods.SetWindowLong(
+            handle,
+            NativeMethods.GwlExStyle,
+            _windowClickThrough ? style | NativeMethods.WsExTransparent : style & ~NativeMethods.WsExTransparent);
     }
 
     private void UpdateBackground()
