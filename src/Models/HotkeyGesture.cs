@@ -83,31 +83,35 @@ public sealed record HotkeyGesture(ModifierKeys Modifiers, Key Key)
         }
 
         // A trailing '+' is the plus key itself; the separator before it, if any, is dropped.
+        // Null modifier text means a bare key; any other text must name modifiers.
         string keyText;
-        string modifierText;
+        string? modifierText = null;
         if (trimmed.EndsWith('+'))
         {
             keyText = "+";
-            modifierText = trimmed[..^1].TrimEnd();
-            if (modifierText.Length > 0)
+            var rest = trimmed[..^1].TrimEnd();
+            if (rest.Length > 0)
             {
-                if (!modifierText.EndsWith('+'))
+                if (!rest.EndsWith('+'))
                 {
                     return false;
                 }
 
-                modifierText = modifierText[..^1];
+                modifierText = rest[..^1];
             }
         }
         else
         {
             var separator = trimmed.LastIndexOf('+');
             keyText = trimmed[(separator + 1)..].Trim();
-            modifierText = separator < 0 ? string.Empty : trimmed[..separator];
+            if (separator >= 0)
+            {
+                modifierText = trimmed[..separator];
+            }
         }
 
         var modifiers = ModifierKeys.None;
-        if (modifierText.Length > 0)
+        if (modifierText is not null)
         {
             foreach (var part in modifierText.Split('+', StringSplitOptions.TrimEntries))
             {
