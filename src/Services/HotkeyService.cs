@@ -13,7 +13,7 @@ namespace Zoominator.App.Services;
 
 /// <summary>
 /// This service combines RegisterHotKey bindings with low-level keyboard and mouse hooks. All of
-/// them stay inactive while ShortcutKeysDialog is open.
+/// them stay inactive while ShortcutKeysDialog is open or a settings shortcut box has the keyboard.
 /// </summary>
 internal sealed class HotkeyService : IDisposable
 {
@@ -96,6 +96,8 @@ internal sealed class HotkeyService : IDisposable
         _state = state;
     }
 
+    private static bool IsCapturingShortcut => ShortcutKeysDialog.IsOpen || SettingsWindow.IsCapturingShortcut;
+
     public void Start()
     {
         _windowHandle = new WindowInteropHelper(_window).Handle;
@@ -104,6 +106,7 @@ internal sealed class HotkeyService : IDisposable
         RegisterConfigurableHotkeys();
         _state.Changed += OnStateChanged;
         ShortcutKeysDialog.OpenStateChanged += OnShortcutKeysDialogOpenStateChanged;
+        SettingsWindow.CapturingShortcutChanged += OnShortcutKeysDialogOpenStateChanged;
         StartKeyboardFallbackHook();
         StartMouseWheelHook();
     }
@@ -112,6 +115,7 @@ internal sealed class HotkeyService : IDisposable
     {
         _state.Changed -= OnStateChanged;
         ShortcutKeysDialog.OpenStateChanged -= OnShortcutKeysDialogOpenStateChanged;
+        SettingsWindow.CapturingShortcutChanged -= OnShortcutKeysDialogOpenStateChanged;
         // UnregisterHotKey needs the same window handle that was used for registration.
         if (_windowHandle != IntPtr.Zero)
         {
@@ -157,7 +161,7 @@ internal sealed class HotkeyService : IDisposable
         // Global RegisterHotKey bindings use the same keys as the low-level
         // fallback hook. Once the configuration UI owns keyboard capture,
         // releasing them prevents Windows from eating the target shortcut.
-        if (ShortcutKeysDialog.IsOpen)
+        if (IsCapturingShortcut)
         {
             UnregisterGlobalHotkeys();
             // The snapshot is cleared so that closing the dialog forces a full re-registration,
@@ -219,7 +223,7 @@ internal sealed class HotkeyService : IDisposable
     {
         // Opening the dialog drops all registrations and latches. Closing it re-registers from the
         // current settings.
-        if (ShortcutKeysDialog.IsOpen)
+        if (IsCapturingShortcut)
         {
             if (_windowHandle != IntPtr.Zero)
             {
@@ -244,7 +248,7 @@ internal sealed class HotkeyService : IDisposable
 
         // While the shortcut dialog is open, WM_HOTKEY is left unhandled so the dialog can capture
         // the key combination itself.
-        if (ShortcutKeysDialog.IsOpen)
+        if (IsCapturingShortcut)
         {
             return IntPtr.Zero;
         }
@@ -315,7 +319,7 @@ internal sealed class HotkeyService : IDisposable
 
     private IntPtr KeyboardHookCallback(int nCode, IntPtr wParam, IntPtr lParam)
     {
-        if (ShortcutKeysDialog.IsOpen)
+        if (IsCapturingShortcut)
         {
             return NativeMethods.CallNextHookEx(_keyboardHookHandle, nCode, wParam, lParam);
         }
@@ -361,7 +365,7 @@ internal sealed class HotkeyService : IDisposable
 
     private IntPtr MouseHookCallback(int nCode, IntPtr wParam, IntPtr lParam)
     {
-        if (ShortcutKeysDialog.IsOpen)
+        if (IsCapturingShortcut)
         {
             return NativeMethods.CallNextHookEx(_mouseHookHandle, nCode, wParam, lParam);
         }

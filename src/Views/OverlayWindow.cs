@@ -306,6 +306,8 @@ internal sealed partial class OverlayWindow : Window
 
         CommitTextEdit();
         CancelCrop();
+        // Stopped first, as stopping the animation drops a pending completion.
+        StopZoomAnimation();
         _telescopeCompleted = onCompleted;
         ZoomViewTo(1, animate: true, () =>
         {
@@ -734,6 +736,7 @@ internal sealed partial class OverlayWindow : Window
 
         CompositionTarget.Rendering -= _zoomAnimation;
         _zoomAnimation = null;
+        _telescopeCompleted = null;
     }
 
     private void CenterCursor()

@@ -56,6 +56,20 @@ public partial class SettingsWindow : Window
         LaunchOnStartupCheckBox.IsChecked = state.LaunchOnStartup || RunEntryExists();
     }
 
+    /// <summary>
+    /// True while a global shortcut box has keyboard focus. HotkeyService then pauses its hotkeys
+    /// and hooks as it does for the shortcuts dialog, so a bound combination reaches the box.
+    /// </summary>
+    public static bool IsCapturingShortcut { get; private set; }
+
+    public static event EventHandler? CapturingShortcutChanged;
+
+    private void OnShortcutKeyboardFocusChanged(object sender, KeyboardFocusChangedEventArgs e)
+    {
+        IsCapturingShortcut = ReferenceEquals(e.NewFocus, sender);
+        CapturingShortcutChanged?.Invoke(null, EventArgs.Empty);
+    }
+
     private void OnShortcutPreviewKeyDown(object sender, KeyEventArgs e)
     {
         var box = (TextBox)sender;

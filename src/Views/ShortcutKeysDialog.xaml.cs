@@ -87,7 +87,8 @@ public partial class ShortcutKeysDialog : Window
 
     private void ApplyFilter(string filter)
     {
-        var filteredSections = sections;
+        // A new list each time, so that WPF rebuilds the rows after ReloadSections refills sections.
+        var filteredSections = sections.ToList();
         if (!string.IsNullOrWhiteSpace(filter))
         {
             // Filtering builds new section objects holding only matching rows and drops empty
@@ -151,6 +152,16 @@ public partial class ShortcutKeysDialog : Window
         // The key press is always marked handled, so a captured keystroke such as Tab or Escape
         // does not move focus or close the dialog.
         e.Handled = true;
+    }
+
+    private void OnCaptureTextBoxIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        // The box appears when its row starts an edit and takes the keyboard, so the next key
+        // press is captured rather than reaching the dialog's buttons.
+        if (e.NewValue is true)
+        {
+            ((UIElement)sender).Focus();
+        }
     }
 
     private void OnSaveShortcutClick(object sender, RoutedEventArgs e)
