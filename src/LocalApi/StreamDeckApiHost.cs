@@ -124,7 +124,7 @@ internal sealed class StreamDeckApiHost : IAsyncDisposable
             case "mode":
                 // Mode names are parsed case-insensitively; an unknown or missing value leaves the
                 // draw mode unchanged and still answers 200 with the current status.
-                if (Enum.TryParse<DrawMode>(request.Value, true, out var mode))
+                if (Enum.TryParse<DrawMode>(request.Value, true, out var mode) && Enum.IsDefined(mode))
                 {
                     _overlayController.SetDrawMode(mode);
                 }

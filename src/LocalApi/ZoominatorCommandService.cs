@@ -130,7 +130,7 @@ internal sealed class ZoominatorCommandService
             case "mode":
                 // An unparsable or missing value is silently ignored and still reports success
                 // with the current status.
-                if (Enum.TryParse<DrawMode>(request.Value, true, out var mode))
+                if (Enum.TryParse<DrawMode>(request.Value, true, out var mode) && Enum.IsDefined(mode))
                 {
                     _overlayController.SetDrawMode(mode);
                 }
@@ -378,12 +378,25 @@ internal sealed class ZoominatorCommandService
 
     public ZoominatorApiStatus GetZoominatorApiStatus()
     {
+        string? sessionBeforeStatus;
+        lock (_sessionGate)
+        {
+            sessionBeforeStatus = _activeSessionId;
+        }
+
         var status = _overlayController.GetStatus();
         // Same activity test as ClearActiveSessionIfInactive; keep the two in step.
         var hasActiveOverlay = status.Enabled || status.LiveZoom || status.LiveDraw || status.Zoom;
         if (!hasActiveOverlay)
         {
-            ClearActiveSession();
+            lock (_sessionGate)
+            {
+                // A session that a launch stored after the status was read is kept.
+                if (_activeSessionId == sessionBeforeStatus)
+                {
+                    ClearActiveSession();
+                }
+            }
         }
 
         string? sessionId;

@@ -16,6 +16,12 @@ internal sealed class TrayIconService : IDisposable
     /// </summary>
     private const int MenuItemMinWidth = 224;
     private const int MenuItemMinHeight = 36;
+    // One font for every strip and drop-down, so re-theming on each open makes no new GDI font.
+    private static readonly System.Drawing.Font MenuFont = new(
+        "Segoe UI",
+        10,
+        System.Drawing.FontStyle.Regular,
+        System.Drawing.GraphicsUnit.Point);
     private readonly System.Windows.Window _ownerWindow;
     private readonly OverlayController _overlayController;
 
@@ -291,11 +297,7 @@ internal sealed class TrayIconService : IDisposable
     {
         toolStrip.BackColor = palette.Background;
         toolStrip.ForeColor = palette.Foreground;
-        toolStrip.Font = new System.Drawing.Font(
-            "Segoe UI",
-            10,
-            System.Drawing.FontStyle.Regular,
-            System.Drawing.GraphicsUnit.Point);
+        toolStrip.Font = MenuFont;
         toolStrip.ImageScalingSize = new System.Drawing.Size(20, 20);
         toolStrip.Padding = new System.Windows.Forms.Padding(0, 6, 0, 6);
         toolStrip.Renderer = new ThemedContextMenuRenderer(palette);
