@@ -1,6 +1,5 @@
 using Zoominator.App.Models;
 using Zoominator.App.Views;
-using TrayMenuStrip = System.Windows.Forms.ContextMenuStrip;
 
 namespace Zoominator.App.Services;
 
@@ -54,7 +53,7 @@ internal sealed class TrayIconService : IDisposable
 
     public void Start()
     {
-        var menu = new TrayMenuStrip();
+        var menu = new System.Windows.Forms.ContextMenuStrip();
         ApplyContextMenuTheme(menu);
         // The theme is re-read on every open, so a light/dark switch after Start shows up the next
         // time the menu opens. The refresh also resyncs checks and visibility in case a change was
@@ -286,7 +285,7 @@ internal sealed class TrayIconService : IDisposable
         }
     }
 
-    private static void ApplyContextMenuTheme(TrayMenuStrip menu)
+    private static void ApplyContextMenuTheme(System.Windows.Forms.ContextMenuStrip menu)
     {
         ContextMenuPalette palette = ContextMenuPalette.Create(AppThemeService.UseLightTheme());
         menu.Renderer = new ThemedContextMenuRenderer(palette);
