@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zoominator.App.Models;
 
 namespace Zoominator.App.Models;
 
@@ -408,10 +407,9 @@ public sealed partial class ZoominatorState
     {
         lock (_gate)
         {
-            var renderSuppressed = _clickThrough;
             // Zoom counts as active only when enabled, not in live zoom, not click-through, and
             // above 1x. For example, a factor of exactly 1 reports it as inactive.
-            var zoomActive = _enabled && !_liveZoom && !renderSuppressed && _zoomFactor > 1;
+            var zoomActive = _enabled && !_liveZoom && !_clickThrough && _zoomFactor > 1;
             var customColors = _customColors.ToArray();
             // Presets come first, then custom colours not already present, compared
             // case-insensitively. A custom colour matching a preset appears only once.
@@ -441,7 +439,7 @@ public sealed partial class ZoominatorState
                 _shapesVisible,
                 _toolbarVisible,
                 _hideUiFromCapture,
-                renderSuppressed,
+                _clickThrough,
                 _shapes.Count,
                 _selectedShapeId,
                 DrawMode.Pen,
