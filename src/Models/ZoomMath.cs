@@ -29,7 +29,7 @@ public static class ZoomMath
 
     public static Rect CreateSourceRect(Rect monitorBounds, Point cursorPosition, double zoomFactor)
     {
-        var zoom = Math.Max(NormalizeZoom(zoomFactor), 1.0);
+        var zoom = Math.Max(NormalizeZoom(zoomFactor), MinZoomFactor);
         var viewportWidth = Math.Max(1.0, monitorBounds.Width / zoom);
         var viewportHeight = Math.Max(1.0, monitorBounds.Height / zoom);
         var localCursorX = Math.Clamp(cursorPosition.X - monitorBounds.Left, 0.0, monitorBounds.Width);
@@ -47,7 +47,7 @@ public static class ZoomMath
 
     public static (double Left, double Top, double Scale) CreateViewportTransform(Rect monitorBounds, Rect sourceRect, double zoomFactor)
     {
-        var zoom = Math.Max(NormalizeZoom(zoomFactor), 1.0);
+        var zoom = Math.Max(NormalizeZoom(zoomFactor), MinZoomFactor);
         // Negated so the source rect's corner lands at the monitor origin after scaling.
         return (-(sourceRect.Left - monitorBounds.Left) * zoom, -(sourceRect.Top - monitorBounds.Top) * zoom, zoom);
     }
