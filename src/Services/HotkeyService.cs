@@ -87,7 +87,7 @@ internal sealed class HotkeyService : IDisposable
     private const int WmMouseWheel = 0x020A;
     private const int WhKeyboardLl = 13;
     private const int WhMouseLl = 14;
-    private const int AsyncKeyDownMask = -32768;
+    private const int AsyncKeyDownMask = 0x8000;
 
     public HotkeyService(MainWindow window, OverlayController overlayController, ZoominatorState state)
     {
